@@ -156,7 +156,7 @@ namespace CosmicRecompi
             // A fresh GUID per run keeps concurrent or previous runs from sharing one presence
             // file.
             string presenceFile = Path.Combine(InstalledGame.Installation(Root), "logs", "discord-state-" + Guid.NewGuid().ToString("N") + ".txt");
-            Status("Verifying game filesâ€¦");
+            Status("Verifying game files…");
             string runtimeApi = Path.Combine(Root, "runtime", "pc-menu-api.txt");
             // The runtime marker, after trimming whitespace, must be exactly "7". A missing file
             // or any other content stops the launch before anything is patched.
@@ -358,7 +358,7 @@ namespace CosmicRecompi
                                 Status("ISO selection cancelled.");
                                 break;
                             }
-                            Status("Verifying ISO structure and supported editionâ€¦");
+                            Status("Verifying ISO structure and supported edition…");
                             // Validate but keep the original file untouched. Prepare uses this
                             // exact path instead of asking the user to choose a second copy.
                             using (IsoImage image = new IsoImage(dialog.FileName))
@@ -389,7 +389,7 @@ namespace CosmicRecompi
                         // Extract into a temporary folder first; it becomes the game folder only after extraction succeeds.
                         string temporaryGame = Path.Combine(installPath, "import-" + Guid.NewGuid().ToString("N"));
                         InstalledGame.VerifyRuntime(Root);
-                        Status("Verifying ISO structure and supported editionâ€¦");
+                        Status("Verifying ISO structure and supported edition…");
                         // Progress reports are throttled to 4 Hz.
                         DateTime lastProgress = DateTime.MinValue;
                         using (IsoImage image = new IsoImage(iso))
@@ -406,7 +406,7 @@ namespace CosmicRecompi
                                     // move and CompleteImport. For example, 500 of 1000 bytes
                                     // gives 500 × 99 / 1000 = 49. A total of zero reports 0%
                                     // instead of dividing by zero.
-                                    Status("Preparing: " + (total == 0 ? 0 : done * 99 / total) + "% â€” " + file);
+                                    Status("Preparing: " + (total == 0 ? 0 : done * 99 / total) + "% — " + file);
                                 }
                             });
                         }
@@ -420,12 +420,12 @@ namespace CosmicRecompi
                             // A shortcut failure is only logged. The import still counts as
                             // complete.
                             CreateDesktopShortcut();
-                            Status("Preparing: 100% â€” Ready to play. Desktop shortcut created.");
+                            Status("Preparing: 100% — Ready to play. Desktop shortcut created.");
                         }
                         catch (Exception shortcutError)
                         {
                             Diagnostic("Shortcut creation failed: " + shortcutError);
-                            Status("Preparing: 100% â€” Ready to play. Desktop shortcut could not be created.");
+                            Status("Preparing: 100% — Ready to play. Desktop shortcut could not be created.");
                         }
                         break;
                     default:
