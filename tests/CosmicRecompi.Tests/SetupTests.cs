@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using Xunit;
 
@@ -9,7 +8,7 @@ namespace CosmicRecompi.Tests
         [Fact]
         public void RunAtInstallsThenVerifiesThePackage()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "cosmic-setup-" + Guid.NewGuid().ToString("N"));
+            string folder = Path.Combine(Temp.Folder(), "setup");
             Assert.Equal(0, PortableBootstrap.RunAt(folder, false, false));
             string app = Directory.GetDirectories(Path.Combine(folder, "app"))[0];
             foreach (string file in new[] { "CosmicRecompi.exe", "CosmicRecomp.exe", "package-ready.txt" })
