@@ -629,12 +629,14 @@ namespace CosmicRecompi
                     start.Arguments += " --video_mode_refresh_rate 120";
                     File.AppendAllText(diagnostics, "120 FPS preview: requested 120 Hz guest video timing." + Environment.NewLine);
                 }
-                // Every BEN10_ variable inherited from the launcher's own environment is removed,
-                // matched case-insensitively, so only values assigned after this point reach the
-                // game.
+                // Every other BEN10_ variable inherited from the launcher's own environment is
+                // removed, matched case-insensitively, so only the bloom and sharpening choices
+                // above and values assigned after this point reach the game.
                 foreach (System.Collections.DictionaryEntry item in Environment.GetEnvironmentVariables())
                 {
-                    if (((string)item.Key).StartsWith("BEN10_", StringComparison.OrdinalIgnoreCase))
+                    if (((string)item.Key).StartsWith("BEN10_", StringComparison.OrdinalIgnoreCase) &&
+                        !((string)item.Key).Equals("BEN10_SCREEN_BLOOM", StringComparison.OrdinalIgnoreCase) &&
+                        !((string)item.Key).Equals("BEN10_SHARPENING", StringComparison.OrdinalIgnoreCase))
                     {
                         start.EnvironmentVariables.Remove((string)item.Key);
                     }

@@ -392,27 +392,37 @@ namespace CosmicRecompi
                         Status("Verifying ISO structure and supported edition…");
                         // Progress reports are throttled to 4 Hz.
                         DateTime lastProgress = DateTime.MinValue;
-                        using (IsoImage image = new IsoImage(iso))
+                        try
                         {
-                            image.ExtractFresh(temporaryGame, CancellationToken.None, delegate(long done, long total, string file)
+                            using (IsoImage image = new IsoImage(iso))
                             {
-                                TimeSpan elapsed = DateTime.UtcNow - lastProgress;
-                                // The done == total check always lets the final report through,
-                                // even inside the 250 ms window.
-                                if (elapsed.TotalMilliseconds >= 250 || done == total)
+                                image.ExtractFresh(temporaryGame, CancellationToken.None, delegate(long done, long total, string file)
                                 {
-                                    lastProgress = DateTime.UtcNow;
-                                    // Progress is scaled to 99 so that 100% appears only after the
-                                    // move and CompleteImport. For example, 500 of 1000 bytes
-                                    // gives 500 × 99 / 1000 = 49. A total of zero reports 0%
-                                    // instead of dividing by zero.
-                                    Status("Preparing: " + (total == 0 ? 0 : done * 99 / total) + "% — " + file);
-                                }
-                            });
+                                    TimeSpan elapsed = DateTime.UtcNow - lastProgress;
+                                    // The done == total check always lets the final report through,
+                                    // even inside the 250 ms window.
+                                    if (elapsed.TotalMilliseconds >= 250 || done == total)
+                                    {
+                                        lastProgress = DateTime.UtcNow;
+                                        // Progress is scaled to 99 so that 100% appears only after the
+                                        // move and CompleteImport. For example, 500 of 1000 bytes
+                                        // gives 500 × 99 / 1000 = 49. A total of zero reports 0%
+                                        // instead of dividing by zero.
+                                        Status("Preparing: " + (total == 0 ? 0 : done * 99 / total) + "% — " + file);
+                                    }
+                                });
+                            }
+                            // The temporary folder sits under the same installation folder, so this is
+                            // a rename on one volume.
+                            Directory.Move(temporaryGame, game);
                         }
-                        // The temporary folder sits under the same installation folder, so this is
-                        // a rename on one volume.
-                        Directory.Move(temporaryGame, game);
+                        catch
+                        {
+                            // A failed extraction or move removes its partial copy, so a retry
+                            // does not leave another one beside it.
+                            if (Directory.Exists(temporaryGame)) Directory.Delete(temporaryGame, true);
+                            throw;
+                        }
                         // Publish ready only after the extracted game is in place.
                         InstalledGame.CompleteImport(Root);
                         try
