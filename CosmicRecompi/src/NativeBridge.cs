@@ -167,15 +167,15 @@ namespace CosmicRecompi
             // The event names are new GUIDs for each run, and "Local\" scopes them to the current
             // session. The first name is given to InstalledGame.Start, and the second reaches the
             // game through BEN10_RESET_PROGRESS_EVENT.
-            string resetEvent = "Local\\CosmicRecompReturn-" + Guid.NewGuid().ToString("N");
+            string returnEvent = "Local\\CosmicRecompReturn-" + Guid.NewGuid().ToString("N");
             string resetConfirmEvent = "Local\\CosmicRecompReset-" + Guid.NewGuid().ToString("N");
-            bool resetRequested;
+            bool reopenLauncher;
             // Manual-reset events stay signalled once set, so the non-blocking WaitOne(0) checks
             // after the game exits still see a signal raised at any earlier time.
-            using (EventWaitHandle resetRequest = new EventWaitHandle(false, EventResetMode.ManualReset, resetConfirmEvent))
-            using (EventWaitHandle returnRequested = new EventWaitHandle(false, EventResetMode.ManualReset, resetEvent))
+            using (EventWaitHandle resetConfirmed = new EventWaitHandle(false, EventResetMode.ManualReset, resetConfirmEvent))
+            using (EventWaitHandle returnRequested = new EventWaitHandle(false, EventResetMode.ManualReset, returnEvent))
             {
-                using (Process game = InstalledGame.Start(Root, false, resetEvent, delegate
+                using (Process game = InstalledGame.Start(Root, false, returnEvent, delegate
                 {
                     string installation = InstalledGame.Installation(Root);
                     string translationPath = Path.Combine(installation, "patches", "translation", "xbx_us.txt");
@@ -227,10 +227,10 @@ namespace CosmicRecompi
                 }
                 // This is read only after the game and presence objects are disposed, so no signal
                 // raised during shutdown is missed.
-                resetRequested = returnRequested.WaitOne(0);
+                reopenLauncher = returnRequested.WaitOne(0);
                 // The native game owns the save files until its process has terminated completely, including any
                 // graphics/audio helper threads. Do not copy a file while the game could still rewrite it.
-                if (resetRequest.WaitOne(0))
+                if (resetConfirmed.WaitOne(0))
                 {
                     // A requested progress reset is not committed until the child process has terminated.
                     string archived = null;
@@ -256,13 +256,13 @@ namespace CosmicRecompi
                     Diagnostic("Confirmed progress reset archived after shutdown: " + (archived ?? "no existing progress"));
                     // A confirmed reset also reopens the launcher, even if no return event was
                     // raised.
-                    resetRequested = true;
+                    reopenLauncher = true;
                 }
             }
             // This is written before the launcher is restarted, so the new launcher reads a ready
             // state.
             Status("Ready to play.");
-            if (resetRequested)
+            if (reopenLauncher)
             {
                 // The game has already fully exited and launcher-status.txt now confirms ready-to-play.
                 using (Process launcher = Process.Start(new ProcessStartInfo(Path.Combine(Root, "CosmicRecomp.exe"), "--launcher") { WorkingDirectory = Root, UseShellExecute = false }))
