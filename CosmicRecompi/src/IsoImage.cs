@@ -55,7 +55,7 @@ namespace CosmicRecompi
                     throw new InvalidDataException("The ISO does not contain a recognized Xbox partition.");
                 // Offsets 20 and 24 of the descriptor hold the root directory sector and its byte
                 // size.
-                Directory(BitConverter.ToUInt32(descriptor, 20), BitConverter.ToUInt32(descriptor, 24), "", 0);
+                ReadDirectory(BitConverter.ToUInt32(descriptor, 20), BitConverter.ToUInt32(descriptor, 24), "", 0);
                 if (!names.Contains("default.xex"))
                     throw new InvalidDataException("default.xex was not found at the ISO root.");
             }
@@ -100,7 +100,7 @@ namespace CosmicRecompi
                 throw new InvalidDataException("Windows device names are not allowed in the ISO.");
         }
 
-        private void Directory(uint sector, uint size, string prefix, int depth)
+        private void ReadDirectory(uint sector, uint size, string prefix, int depth)
         {
             // The visited-sector set stops a directory that points back at an ancestor or itself
             // from recursing forever; the 16 MiB size cap keeps the cast to int below and the
@@ -132,7 +132,7 @@ namespace CosmicRecompi
                 // Subtracting the size from the length instead of adding it to the offset keeps
                 // the bounds test from overflowing.
                 if (abs > stream.Length - bytes) throw new InvalidDataException("File outside ISO bounds.");
-                if ((dir[offset + 12] & 0x10) != 0) Directory(sect, bytes, full, depth + 1);
+                if ((dir[offset + 12] & 0x10) != 0) ReadDirectory(sect, bytes, full, depth + 1);
                 else { files.Add(new Entry { Name = full, Offset = abs, Size = bytes }); TotalBytes = checked(TotalBytes + bytes); }
                 // Child links are stored as 4-byte word counts, so a value of 3 means byte offset
                 // 12 within this directory; zero means no subtree.
@@ -166,17 +166,17 @@ namespace CosmicRecompi
             // A trailing separator on the root makes the prefix check below reject sibling folders
             // such as "root2" that share the same leading characters.
             string root = Path.GetFullPath(destination).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            if (System.IO.Directory.Exists(root) || File.Exists(destination)) throw new IOException("The temporary installation folder already exists; choose a new folder.");
+            if (Directory.Exists(root) || File.Exists(destination)) throw new IOException("The temporary installation folder already exists; choose a new folder.");
             string parent = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
             while (!string.IsNullOrEmpty(parent))
             {
                 // Each existing ancestor is checked so extraction cannot be redirected elsewhere
                 // through a junction or symbolic link.
-                if (System.IO.Directory.Exists(parent) && (File.GetAttributes(parent) & FileAttributes.ReparsePoint) != 0)
+                if (Directory.Exists(parent) && (File.GetAttributes(parent) & FileAttributes.ReparsePoint) != 0)
                     throw new IOException("The installation folder cannot traverse links or junctions.");
                 parent = Path.GetDirectoryName(parent);
             }
-            System.IO.Directory.CreateDirectory(root);
+            Directory.CreateDirectory(root);
             byte[] buffer = new byte[1 << 20];
             long done = 0;
             foreach (Entry e in files)
@@ -186,7 +186,7 @@ namespace CosmicRecompi
                 // Names were validated during parsing, but the resolved path is rechecked to
                 // guarantee every file lands under the root.
                 if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Path outside the installation.");
-                System.IO.Directory.CreateDirectory(Path.GetDirectoryName(target));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
                 stream.Position = e.Offset;
                 // CreateNew fails if a file already exists, so nothing placed in the folder
                 // between creation and extraction is overwritten.
