@@ -273,7 +273,7 @@ namespace CosmicRecompi
             }
             string output = Path.Combine(folder, "user", "albedo-textures.bin");
             string menuCursor = Path.Combine(folder, "user", "omnitrix-cursor.rgba");
-            string muBadge = Path.Combine(folder, "user", "options-ultimatrix.rgba");
+            string optionsBadge = Path.Combine(folder, "user", "options-ultimatrix.rgba");
             string fourArms = Path.Combine(folder, "four-arms", "g_fa.xbx");
             // The four-arms file is optional; its presence both changes the expected mask and adds
             // the script argument.
@@ -300,8 +300,8 @@ namespace CosmicRecompi
                             current.ReadUInt32() == 345195091u &&
                             File.Exists(menuCursor) &&
                             new FileInfo(menuCursor).Length == 65536L &&
-                            File.Exists(muBadge) &&
-                            new FileInfo(muBadge).Length == 131072L)
+                            File.Exists(optionsBadge) &&
+                            new FileInfo(optionsBadge).Length == 131072L)
                         {
                             return;
                         }
@@ -318,7 +318,7 @@ namespace CosmicRecompi
                     Path.Combine(folder, "game") + "\" \"" +
                     temporaryOutput + "\" --menu-cursor \"" +
                     menuCursor + ".new\" --options-badge \"" +
-                    muBadge + ".new\"" +
+                    optionsBadge + ".new\"" +
                     (includeFourArms ? " --four-arms \"" + fourArms + "\"" : ""),
                 WorkingDirectory = scriptFolder,
                 UseShellExecute = false,
@@ -356,13 +356,13 @@ namespace CosmicRecompi
             {
                 File.Move(menuCursor + ".new", menuCursor);
             }
-            if (File.Exists(muBadge))
+            if (File.Exists(optionsBadge))
             {
-                File.Replace(muBadge + ".new", muBadge, null);
+                File.Replace(optionsBadge + ".new", optionsBadge, null);
             }
             else
             {
-                File.Move(muBadge + ".new", muBadge);
+                File.Move(optionsBadge + ".new", optionsBadge);
             }
         }
 
