@@ -238,7 +238,7 @@ namespace CosmicRecompi
                 // comparison is ordinal.
                 string hash = BitConverter.ToString(
                     sha.ComputeHash(input)).Replace("-", "").ToLowerInvariant();
-                if (hash != "4e8c3b121081ce26fd3ec61f28e935951a755d7015ae42e23a2c7899b730dd89")
+                if (hash != IsoImage.SupportedXexSha256)
                     throw new IOException("The imported Xbox executable does not match the supported edition.");
             }
         }
@@ -254,7 +254,7 @@ namespace CosmicRecompi
             // VerifyImportedExecutable requires.
             File.WriteAllText(Path.Combine(installation, "installed.txt"),
                 "Cosmic Recomp test-0.1\r\n" +
-                "4e8c3b121081ce26fd3ec61f28e935951a755d7015ae42e23a2c7899b730dd89\r\n",
+                IsoImage.SupportedXexSha256 + "\r\n",
                 new UTF8Encoding(false));
         }
 
