@@ -331,18 +331,16 @@ static class AllAliensPatch {
     if (stock == null || stock.Code.Length != 964 || menu == null || video == null || Read(video.Code, 28) != 1 ||
         init == null || init.Code.Length != 164 || Read(init.Code, 88) != 66818u)
       throw new InvalidDataException("Unexpected Gameplay preview callbacks.");
-    // names, begins, ends, preferences and callbacks are parallel arrays indexed by k. begins/ends
-    // are word ranges in the stock menu code.
-    string[] names = { "pitch", "yaw", "vibration" };
+    // StockGameplayNames, begins, ends, StockGameplayFields and callbacks are parallel arrays
+    // indexed by k. begins/ends are word ranges in the stock menu code.
     int[] begins = { 58, 79, 108 };
     int[] ends = { 68, 89, 116 };
-    uint[] preferences = { 2301205961u, 1344807896u, 3216066249u };
     uint[] callbacks = { 951709u, 297873373u, Crc("CosmicPreviewVibration") };
     bool deferred = legacy == 1;
     var tick = new Injection();
     if (!deferred) PreviewNative(tick, "cosmic_gameplay_begin_tick", 0);
-    for (int k = 0; k < names.Length; k++) {
-      PreviewNative(tick, "cosmic_gameplay_" + names[k] + "_value", 2, legacy);
+    for (int k = 0; k < StockGameplayNames.Length; k++) {
+      PreviewNative(tick, "cosmic_gameplay_" + StockGameplayNames[k] + "_value", 2, legacy);
       tick.Add(1027u, 3212836864u, 50594321u);
       // Remembering the fixup index lets the skip target be set once the loop body's length is
       // known.
@@ -351,7 +349,7 @@ static class AllAliensPatch {
       if (legacy == 0 || legacy == 4 && k == 2) tick.Add(1027u, 1065353216u, 134480400u);
       else tick.Add(524806u);
       tick.Add(519u, callbacks[k], 17302048u, 1u);
-      PreviewCapture(tick, stock.Code, begins[k], ends[k], names[k], legacy == 0 ? preferences[k] : 0, legacy == 4 && k == 2);
+      PreviewCapture(tick, stock.Code, begins[k], ends[k], StockGameplayNames[k], legacy == 0 ? StockGameplayFields[k] : 0, legacy == 4 && k == 2);
       tick.Fixups[skip].Target = tick.Words.Count;
     }
     PreviewNative(tick, "cosmic_gameplay_finish", 2, legacy);
@@ -368,8 +366,8 @@ static class AllAliensPatch {
     foreach (Fixup f in tick.Fixups) tick.Words[f.Position] |= (uint)(f.Target << f.Shift);
 
     var enter = new Injection();
-    for (int k = 0; k < names.Length; k++)
-      PreviewCapture(enter, stock.Code, begins[k], ends[k], names[k], legacy == 0 ? preferences[k] : 0, legacy == 4 && k == 2);
+    for (int k = 0; k < StockGameplayNames.Length; k++)
+      PreviewCapture(enter, stock.Code, begins[k], ends[k], StockGameplayNames[k], legacy == 0 ? StockGameplayFields[k] : 0, legacy == 4 && k == 2);
     // Same resolution for the enter script, done before appending code that adds no fixups.
     foreach (Fixup f in enter.Fixups) enter.Words[f.Position] |= (uint)(f.Target << f.Shift);
     PreviewNative(enter, "cosmic_gameplay_open", 0);
