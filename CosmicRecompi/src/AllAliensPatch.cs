@@ -263,13 +263,13 @@ static class AllAliensPatch {
     added = 0;
     foreach (var row in rows) if (row.Id == 0x3B77A27E) {
       if (row.Args != 2 || row.Code.Length != 424) throw new InvalidDataException("Unexpected Gameplay input handler.");
-      var gif = new Injection();
-      gif.Add(0x1E0017, 0x74A09B28, 0x1F03, 0x40400000, 0x201F1E10);
-      gif.Branch(32, 11, true);
-      gif.Add(0x220117, 0xE585980F);
-      gif.Branch(34, 11, true);
-      gif.Add(0x2102, 0x2122);
-      row.Code = Relocate(row.Code, new Dictionary<int, Injection> { { 0, gif } });
+      var inputGuard = new Injection();
+      inputGuard.Add(0x1E0017, 0x74A09B28, 0x1F03, 0x40400000, 0x201F1E10);
+      inputGuard.Branch(32, 11, true);
+      inputGuard.Add(0x220117, 0xE585980F);
+      inputGuard.Branch(34, 11, true);
+      inputGuard.Add(0x2102, 0x2122);
+      row.Code = Relocate(row.Code, new Dictionary<int, Injection> { { 0, inputGuard } });
       added++;
     }
     if (added != 1) throw new InvalidDataException("Gameplay input handler missing.");
