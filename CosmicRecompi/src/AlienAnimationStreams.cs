@@ -20,7 +20,7 @@ namespace CosmicRecompi
         /// Archive fields are big-endian; every read is bounds-checked so a short file fails with
         /// InvalidDataException instead of IndexOutOfRange.
         /// </summary>
-        private static uint U(byte[] b, int p) {
+        private static uint Read(byte[] b, int p) {
             if (p < 0 || p > b.Length - 4) throw new InvalidDataException("Truncated animation archive.");
             return (uint)((b[p] << 24) | (b[p + 1] << 16) | (b[p + 2] << 8) | b[p + 3]);
         }
@@ -29,7 +29,7 @@ namespace CosmicRecompi
         /// Values above int.MaxValue throw OverflowException rather than turning negative and
         /// slipping past later bounds checks.
         /// </summary>
-        private static int I(byte[] b, int p) { return checked((int)U(b, p)); }
+        private static int ReadInt(byte[] b, int p) { return checked((int)Read(b, p)); }
         private static void Put(byte[] b, int p, uint v) {
             b[p] = (byte)(v >> 24); b[p + 1] = (byte)(v >> 16); b[p + 2] = (byte)(v >> 8); b[p + 3] = (byte)v;
         }
@@ -38,23 +38,23 @@ namespace CosmicRecompi
         private static List<Entry> Parse(byte[] b) {
             // Record offsets are relative to the data start at offset 28, and the index table
             // starts 32 bytes past the value at 44.
-            if (U(b, 0) != 0x76617073u || U(b, 4) != 0x00010003u) throw new InvalidDataException("Unsupported animation archive.");
-            int n = I(b, 36), e = checked(32 + I(b, 44)), d = I(b, 28);
+            if (Read(b, 0) != 0x76617073u || Read(b, 4) != 0x00010003u) throw new InvalidDataException("Unsupported animation archive.");
+            int n = ReadInt(b, 36), e = checked(32 + ReadInt(b, 44)), d = ReadInt(b, 28);
             // The index must agree with the count at offset 8, use 12-byte records, and end before
             // the data area, which must fit in the file.
-            if (n != I(b, 8) || I(b, 48) != 12 || n > 100000 || checked(e + n * 12) > d || d > b.Length) throw new InvalidDataException("Invalid animation index.");
+            if (n != ReadInt(b, 8) || ReadInt(b, 48) != 12 || n > 100000 || checked(e + n * 12) > d || d > b.Length) throw new InvalidDataException("Invalid animation index.");
             var r = new List<Entry>();
             for (int i = 0; i < n; i++) {
-                int o = checked(e + i * 12), z = I(b, o + 4), s = checked(d + I(b, o + 8));
+                int o = checked(e + i * 12), z = ReadInt(b, o + 4), s = checked(d + ReadInt(b, o + 8));
                 // Written as s > Length - z so a large size cannot overflow the sum.
                 if (s > b.Length - z) throw new InvalidDataException("Invalid animation record.");
                 byte[] d2 = new byte[z]; Buffer.BlockCopy(b, s, d2, 0, z);
-                r.Add(new Entry { Key = U(b, o), Data = d2 });
+                r.Add(new Entry { Key = Read(b, o), Data = d2 });
             }
             return r;
         }
 
-        private static float Float(byte[] b, int p) { return BitConverter.ToSingle(BitConverter.GetBytes(U(b, p)), 0); }
+        private static float Float(byte[] b, int p) { return BitConverter.ToSingle(BitConverter.GetBytes(Read(b, p)), 0); }
         private static void PutFloat(byte[] b, int p, float value) { Put(b, p, BitConverter.ToUInt32(BitConverter.GetBytes(value), 0)); }
 
         /// <summary>
@@ -63,12 +63,12 @@ namespace CosmicRecompi
         /// </summary>
         private static void TimeRange(byte[] clip, List<Entry> channels, byte[] target) {
             float min = 1e7f, max = -1e7f;
-            int bones = I(clip, 72);
+            int bones = ReadInt(clip, 72);
             if (bones < 0 || checked(216 + bones * 12) > clip.Length) throw new InvalidDataException("Invalid timed animation bone count.");
             // Walks the 12-byte per-bone block from 216 one word at a time, so each bone
             // contributes three channel slots.
             for (int p = 216; p < 216 + bones * 12; p += 4) {
-                uint c = U(clip, p);
+                uint c = Read(clip, p);
                 // All-ones marks an unused channel slot.
                 if (c == uint.MaxValue) continue;
                 if (c >= channels.Count) throw new InvalidDataException("Invalid timed animation channel.");
@@ -98,7 +98,7 @@ namespace CosmicRecompi
         /// words to byte offsets within the new clip.
         /// </summary>
         private static byte[] ConvertClip(byte[] clip, List<Entry> channels, bool reconstructTiming) {
-            int frames = I(clip, 76);
+            int frames = ReadInt(clip, 76);
             // Only clips that are exactly the fixed part with no trailing data are accepted,
             // because appended channels start right after it.
             if (clip.Length != checked(216 + frames * 12)) throw new InvalidDataException("Unsupported resident animation layout.");
@@ -110,7 +110,7 @@ namespace CosmicRecompi
                 // Visits the single word at 80, then jumps to the per-bone words from 216 to the
                 // end; 84-215 are left unchanged.
                 for (int p = 80; p < clip.Length; p = p == 80 ? 216 : p + 4) {
-                    uint c = U(clip, p);
+                    uint c = Read(clip, p);
                     if (c == uint.MaxValue) continue;
                     if (c >= channels.Count) throw new InvalidDataException("Invalid animation channel index.");
                     uint index;
@@ -142,7 +142,7 @@ namespace CosmicRecompi
         /// archive order decides which clip is kept.
         /// </summary>
         internal static byte[] Merge(byte[] original, IEnumerable<byte[]> archives, bool reconstructTiming = true) {
-            if (U(original, 20) != 13) throw new InvalidDataException("Expected a streamed animation bank.");
+            if (Read(original, 20) != 13) throw new InvalidDataException("Expected a streamed animation bank.");
             var dictionary = new Dictionary<uint,byte[]>();
             foreach (var entry in Parse(original)) if (!dictionary.ContainsKey(entry.Key)) dictionary.Add(entry.Key, entry.Data);
             foreach (var bytes in archives) {
