@@ -48,8 +48,8 @@ namespace CosmicRecompi
                 int o = checked(e + i * 12), z = ReadInt(b, o + 4), s = checked(d + ReadInt(b, o + 8));
                 // Written as s > Length - z so a large size cannot overflow the sum.
                 if (s > b.Length - z) throw new InvalidDataException("Invalid animation record.");
-                byte[] d2 = new byte[z]; Buffer.BlockCopy(b, s, d2, 0, z);
-                r.Add(new Entry { Key = Read(b, o), Data = d2 });
+                byte[] record = new byte[z]; Buffer.BlockCopy(b, s, record, 0, z);
+                r.Add(new Entry { Key = Read(b, o), Data = record });
             }
             return r;
         }
@@ -106,7 +106,7 @@ namespace CosmicRecompi
                 byte[] fixedPart = (byte[])clip.Clone();
                 if (reconstructTiming) TimeRange(clip, channels, fixedPart);
                 output.Write(fixedPart, 0, fixedPart.Length);
-                var fresh = new Dictionary<uint,uint>();
+                var offsets = new Dictionary<uint,uint>();
                 // Visits the single word at 80, then jumps to the per-bone words from 216 to the
                 // end; 84-215 are left unchanged.
                 for (int p = 80; p < clip.Length; p = p == 80 ? 216 : p + 4) {
@@ -116,7 +116,7 @@ namespace CosmicRecompi
                     uint index;
                     // A channel used by several slots is copied once; later slots reuse the same
                     // offset.
-                    if (!fresh.TryGetValue(c, out index)) {
+                    if (!offsets.TryGetValue(c, out index)) {
                         // Writing the slot below moves the position back, so seek to the end
                         // before appending.
                         output.Position = output.Length;
@@ -124,7 +124,7 @@ namespace CosmicRecompi
                         // Channels start on four-byte boundaries; for example a 222-byte stream
                         // gets two zero bytes and the channel goes at 224.
                         index = checked((uint)output.Length);
-                        fresh[c] = index;
+                        offsets[c] = index;
                         byte[] d = channels[(int)c].Data;
                         output.Write(d, 0, d.Length);
                     }
@@ -169,7 +169,7 @@ namespace CosmicRecompi
             // contiguous run of index records.
             keys.Sort((a,b) => { int c = (a % (uint)buckets).CompareTo(b % (uint)buckets); return c != 0 ? c : a.CompareTo(b); });
             using (var index = new MemoryStream())
-            using (var data2 = new MemoryStream()) {
+            using (var dataArea = new MemoryStream()) {
                 byte[] header = new byte[32]; Buffer.BlockCopy(original, 32, header, 0, 32);
                 Put(header, 0, (uint)buckets); Put(header, 4, (uint)count); Put(header, 8, 32); Put(header, 12, checked((uint)(32 + buckets * 4))); Put(header, 16, 12);
                 index.Write(header, 0, 32);
@@ -177,18 +177,18 @@ namespace CosmicRecompi
                 // empty bucket points to the next filled one.
                 for (uint b = 0; b < buckets; b++) { int first = 0; while (first < count && keys[first] % (uint)buckets < b) first++; Word(index, checked((uint)first)); }
                 foreach (uint key in keys) {
-                    while ((data2.Length % alignment) != 0) data2.WriteByte(0);
-                    Word(index, key); Word(index, checked((uint)dictionary[key].Length)); Word(index, checked((uint)data2.Length));
-                    data2.Write(dictionary[key], 0, dictionary[key].Length);
+                    while ((dataArea.Length % alignment) != 0) dataArea.WriteByte(0);
+                    Word(index, key); Word(index, checked((uint)dictionary[key].Length)); Word(index, checked((uint)dataArea.Length));
+                    dataArea.Write(dictionary[key], 0, dictionary[key].Length);
                 }
                 // The data area starts on an alignment boundary after the 32-byte file header and
                 // the index.
                 int dataOffset = checked((32 + (int)index.Length + alignment - 1) / alignment * alignment);
-                var output = new byte[checked(dataOffset + (int)data2.Length)];
+                var output = new byte[checked(dataOffset + (int)dataArea.Length)];
                 Buffer.BlockCopy(original, 0, output, 0, 32);
-                Put(output, 8, checked((uint)count)); Put(output, 16, checked((uint)data2.Length)); Put(output, 28, checked((uint)dataOffset));
+                Put(output, 8, checked((uint)count)); Put(output, 16, checked((uint)dataArea.Length)); Put(output, 28, checked((uint)dataOffset));
                 Buffer.BlockCopy(index.ToArray(), 0, output, 32, checked((int)index.Length));
-                Buffer.BlockCopy(data2.ToArray(), 0, output, dataOffset, (int)data2.Length);
+                Buffer.BlockCopy(dataArea.ToArray(), 0, output, dataOffset, (int)dataArea.Length);
                 // Re-parses the result so a bad layout throws before anything is written.
                 Parse(output);
                 return output;
@@ -216,11 +216,11 @@ namespace CosmicRecompi
                 string[] files = Directory.GetFiles(directory, "g_*.xbx");
                 Array.Sort(files, StringComparer.Ordinal);
                 foreach (string file in files) {
-                    byte[] adn = File.ReadAllBytes(file);
-                    databases.Add(adn);
-                    singleDatabase.Add(adn);
-                    joints.Add(adn);
-                    standards.Add(adn);
+                    byte[] database = File.ReadAllBytes(file);
+                    databases.Add(database);
+                    singleDatabase.Add(database);
+                    joints.Add(database);
+                    standards.Add(database);
                 }
                 // An existing backup is the input, so re-running merges from the untouched bank,
                 // not from an already merged one.
