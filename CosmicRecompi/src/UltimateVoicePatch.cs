@@ -17,20 +17,20 @@ namespace CosmicRecompi {
         private static readonly Dictionary<string,string> Originals = new Dictionary<string,string>{
             {"global","42cdd4c886e4a0cc56206f20ad9a9a0080e89d5babbb2bc0721cde086862cc4b"},{"l_chin","19bf511afdd82219e4be10e1c2735870f0f1f68ceaf53193eab9cfac005b3b68"},{"l_mili","8e3230afdb35cc0da0f7979d6295127e9f3192bca5e77677372dfb9d870ead6f"},{"l_pari","50e74e005279e7a334fc85c09952e594d0685cc6d13905ab812d18403ab3cc32"},{"l_romd","f8ee9e2888b3da2a3873c559c147d07b427e94e83834a63f8039036d42bba8f5"},{"l_romn","37b24609914995e179e39f6cffcf4aa5c57ea7b309759eaea7e915738c4ce54b"},{"l_rush","7be743e733f711b827c2ab74b7c278f92b5630bc5c42c84ad17e87e947dcd796"},{"l_tokd","87ccefd9a01dd4bc115aa88093d0ddda83186c8f10266dc6d8ebfa47c34b5532"},{"l_tokn","701d309ff46dd201580a845abec86703cc348b744b2efb629d5b9cabf0156c1b"}
         };
-        private static int Word(byte[] b, int p) { return checked((int)BitConverter.ToUInt32(b, p)); }
+        private static int ReadInt(byte[] b, int p) { return checked((int)BitConverter.ToUInt32(b, p)); }
         private static void Put(byte[] b, int p, int n) { Buffer.BlockCopy(BitConverter.GetBytes(n), 0, b, p, 4); }
         private static byte[] Slice(byte[] b, int p, int n) { var v = new byte[n]; Buffer.BlockCopy(b, p, v, 0, n); return v; }
         internal static string Hash(byte[] b) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(b)).Replace("-", "").ToLowerInvariant(); }
         private sealed class Sample { internal string Name; internal byte[] Header; internal byte[] Data; }
         private static List<Sample> Parse(byte[] b) {
             // Header fields are little-endian, unlike the animation archives.
-            if (b.Length < 48 || Encoding.ASCII.GetString(b, 0, 4) != "FSB4" || Word(b, 16) != 262144 || Word(b, 20) != 64) throw new InvalidDataException("Unsupported voice bank format.");
-            int n = Word(b, 4), header = Word(b, 8), data = Word(b, 12);
+            if (b.Length < 48 || Encoding.ASCII.GetString(b, 0, 4) != "FSB4" || ReadInt(b, 16) != 262144 || ReadInt(b, 20) != 64) throw new InvalidDataException("Unsupported voice bank format.");
+            int n = ReadInt(b, 4), header = ReadInt(b, 8), data = ReadInt(b, 12);
             if (n > 10000 || 48L + header + data != b.Length) throw new InvalidDataException("Invalid voice bank bounds.");
             int p = 48, d = 48 + header; var output = new List<Sample>();
             for (int i = 0; i < n; i++) {
                 if (p + 80 > 48 + header) throw new InvalidDataException("Truncated voice header.");
-                int h = BitConverter.ToUInt16(b, p), size = Word(b, p + 36);
+                int h = BitConverter.ToUInt16(b, p), size = ReadInt(b, p + 36);
                 // Each sample header is at least 80 bytes and stays in the header area; sample
                 // data is a multiple of 2048 bytes.
                 if (h < 80 || h > 48 + header - p || size > b.Length - d || size % 2048 != 0) throw new InvalidDataException("Invalid voice sample bounds/alignment.");
