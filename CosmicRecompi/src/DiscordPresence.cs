@@ -75,7 +75,7 @@ namespace CosmicRecompi {
             Write(1, Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(payload)));
             // Replies are matched by nonce, unrelated frames are skipped, and an ERROR event
             // aborts the send.
-            for (int attempts = 0; attempts < 16; attempts++) { var frame = ReadFrame(); object event_, value; if (frame.TryGetValue("evt", out event_) && (string)event_ == "ERROR") throw new IOException("Discord rejected activity: " + new JavaScriptSerializer().Serialize(frame["data"])); if (frame.TryGetValue("nonce", out value) && (string)value == nonce) return; }
+            for (int attempts = 0; attempts < 16; attempts++) { var frame = ReadFrame(); object evt, value; if (frame.TryGetValue("evt", out evt) && (string)evt == "ERROR") throw new IOException("Discord rejected activity: " + new JavaScriptSerializer().Serialize(frame["data"])); if (frame.TryGetValue("nonce", out value) && (string)value == nonce) return; }
             throw new IOException("Discord activity response missing");
         }
         void Run() {
