@@ -171,8 +171,8 @@ namespace CosmicRecompi
         {
             Append(stream, Crc(name));
             Append(stream, 1);
-            // Must match the word count appended below. That is 3 + 8 + 8 + 1 = 19 for video and 9
-            // otherwise, so adding a word to either list requires changing this count.
+            // Must match the word count appended below. That is 8 + 10 + 1 = 19 for video and 8 + 1
+            // = 9 otherwise, so adding a word to either list requires changing this count.
             Append(stream, native == "cosmic_video_options" ? 19U : 9U);
             foreach (uint word in new uint[] {
                 0x0507, Crc("overlay"), 0x0207, Crc("overlay"), 0x0217, Crc(native), 0x01050020U, 1
