@@ -884,10 +884,9 @@ namespace CosmicRecompi
             bool namedChoices = true, bool textRows = true, bool sharpening = true,
             bool screenBloom = true)
         {
-            byte[] menus = NativeMenuFrontend(original, previousQuitBinding, buttonIcons,
+            return NativeMenuFrontend(original, previousQuitBinding, buttonIcons,
                 fps120, graphics, customGraphics, flatGraphics, previousOverlay,
                 previousSlider, namedChoices, textRows, sharpening, screenBloom);
-            return menus;
         }
 
         /// <summary>
