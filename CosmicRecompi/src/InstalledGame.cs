@@ -632,13 +632,13 @@ namespace CosmicRecompi
                 // Every other BEN10_ variable inherited from the launcher's own environment is
                 // removed, matched case-insensitively, so only the bloom and sharpening choices
                 // above and values assigned after this point reach the game.
-                foreach (System.Collections.DictionaryEntry item in Environment.GetEnvironmentVariables())
+                foreach (string name in Environment.GetEnvironmentVariables().Keys)
                 {
-                    if (((string)item.Key).StartsWith("BEN10_", StringComparison.OrdinalIgnoreCase) &&
-                        !((string)item.Key).Equals("BEN10_SCREEN_BLOOM", StringComparison.OrdinalIgnoreCase) &&
-                        !((string)item.Key).Equals("BEN10_SHARPENING", StringComparison.OrdinalIgnoreCase))
+                    if (name.StartsWith("BEN10_", StringComparison.OrdinalIgnoreCase) &&
+                        !name.Equals("BEN10_SCREEN_BLOOM", StringComparison.OrdinalIgnoreCase) &&
+                        !name.Equals("BEN10_SHARPENING", StringComparison.OrdinalIgnoreCase))
                     {
-                        start.EnvironmentVariables.Remove((string)item.Key);
+                        start.EnvironmentVariables.Remove(name);
                     }
                 }
                 start.EnvironmentVariables["BEN10_PORTABLE_ROOT"] = installation;
